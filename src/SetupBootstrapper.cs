@@ -244,9 +244,9 @@ internal sealed class SetupForm : Form
         _tlsNote = new Label { AutoSize = false, Location = new Point(24, 240), Size = new Size(530, 48), ForeColor = Color.FromArgb(150, 90, 0), Font = new Font("Segoe UI", 8.5f) };
 
         _progress = new ProgressBar { Location = new Point(24, 296), Size = new Size(530, 18), Style = ProgressBarStyle.Continuous, Minimum = 0, Maximum = 100, Visible = false };
-        _tertiary = new Button { Location = new Point(270, 322), Size = new Size(92, 28), Visible = false };
+        _tertiary = new Button { Location = new Point(270, 322), Size = new Size(92, 28), Visible = false, Enabled = false };
         _tertiary.Click += OnTertiaryClick;
-        _primary = new Button { Location = new Point(366, 322), Size = new Size(92, 28) };
+        _primary = new Button { Location = new Point(366, 322), Size = new Size(92, 28), Enabled = false };
         _primary.Click += OnPrimaryClick;
         _secondary = new Button { Location = new Point(462, 322), Size = new Size(92, 28) };
         _secondary.Click += OnSecondaryClick;
