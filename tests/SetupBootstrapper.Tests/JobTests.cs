@@ -149,11 +149,7 @@ public sealed class JobTests : IDisposable
 
     private bool Registered => Directory.Exists(_registrationDir) && Directory.GetFiles(_registrationDir).Length > 0;
 
-    private void InstallQuietly()
-    {
-        Environment.SetEnvironmentVariable("BURN_STANDIN_DIR", _registrationDir);
-        Assert.Equal(0, ManagedBootstrapperApplication.Run(new EviPlayerBA.SetupBootstrapper(), ["-quiet"]));
-    }
+    private void InstallQuietly() => Assert.Equal(0, Start("-quiet").Result);
 
     /// <summary>Starts the program as Program.Main does, on a thread of its own; the task ends with the exit code.</summary>
     private Task<int> Start(params string[] switches)
