@@ -203,6 +203,16 @@ internal sealed class SetupForm : Form
         HandleReady?.Invoke();
     }
 
+    /// <summary>
+    /// The close box is refused while work runs, so Run does not quit the engine in the middle of
+    /// apply; Cancel stops the work instead. A silent run closes itself once its work completes.
+    /// </summary>
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        e.Cancel = _state == UiState.Working && !_silent;
+        base.OnFormClosing(e);
+    }
+
     private void BuildUi()
     {
         AutoScaleMode = AutoScaleMode.Font;

@@ -41,6 +41,11 @@ public sealed class JobTests : IDisposable
         var exit = Start("-passive");
         var form = Window();
         Click(form, "Install");
+        Assert.True(OnUi(form, () =>
+        {
+            form.Close(); // the close box while installing
+            return form.Visible;
+        }), "the window closed during apply");
         WaitForStatus(form, "EVI Player was installed successfully.");
         Assert.True(Registered);
         Click(form, "Close");
