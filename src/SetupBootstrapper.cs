@@ -209,7 +209,7 @@ internal sealed class SetupForm : Form
     /// </summary>
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        e.Cancel = _state == UiState.Working && !_silent;
+        e.Cancel |= _state == UiState.Working && !_silent;
         base.OnFormClosing(e);
     }
 
